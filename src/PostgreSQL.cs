@@ -239,6 +239,11 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;", new List<NpgsqlParamet
             });
         }
 
+        internal List<T> ExecuteDataTable<T>(string query) where T : new()
+        {
+            return ExecuteDataTable<T>(query, null);
+        }
+
         internal List<T> ExecuteDataTable<T>(string query, List<NpgsqlParameter>? parameters) where T : new()
         {
             return ExecuteOnConnection((connection, transaction) =>
@@ -256,14 +261,14 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;", new List<NpgsqlParamet
             });
         }
 
-        internal object? ExecuteDataRow<T>(string query, List<NpgsqlParameter>? parameters) where T : new()
+        internal T? ExecuteDataRow<T>(string query, List<NpgsqlParameter>? parameters) where T : new()
         {
             return ExecuteOnConnection((connection, transaction) =>
             {
                 using var command = CreateCommand(query, connection, transaction, parameters);
                 using var reader = command.ExecuteReader(CommandBehavior.Default);
 
-                return reader.Read() ? (object?)DataReaderToObject<T>(reader) : null;
+                return reader.Read() ? DataReaderToObject<T>(reader) : default;
             });
         }
 

@@ -34,8 +34,8 @@ ORDER BY id_product;",
 
         public ProductHubLicensePolicy? FindByIdProduct(Guid idProduct)
         {
-            // ExecuteDataRow returns object?, so the result is cast back. It returns null when no
-            // active policy exists for the product.
+            // ExecuteDataRow returns the typed row, or null when no active policy exists for the
+            // product.
             return (ProductHubLicensePolicy?)Database.ExecuteDataRow<ProductHubLicensePolicy>(
                 $@"SELECT {SelectColumns}
 FROM product_hub_license_policy
