@@ -28,7 +28,11 @@ run_as_postgres() {
 cluster=$(mktemp -d /tmp/catalogue-pg.XXXXXX)
 chmod 755 "$cluster"
 [ "$(id -u)" -eq 0 ] && chown postgres: "$cluster"
-port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+# A port that nothing on 127.0.0.1 answers on.
+port=$((20000 + RANDOM % 40000))
+while (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do
+    port=$((20000 + RANDOM % 40000))
+done
 
 cleanup() {
     run_as_postgres "$bindir/pg_ctl" -D "$cluster/data" -m fast -w stop >/dev/null 2>&1 || true
