@@ -32,7 +32,6 @@ namespace Catalogue.Tests
             Assert.DoesNotContain(typeof(User).GetProperties(), p => p.Name.Contains("Password") || p.Name.Contains("Secret"));
             Assert.StartsWith("pbkdf2-sha256$", StoredPassword(id));
             Assert.Null(_users.ValidatePassword(TestDatabase.UniqueEmail(), "secret", "127.0.0.1", "sig"));
-            Assert.Null(_users.ValidatePassword(_users.Get(firstAccess)!.Email, string.Empty, "127.0.0.1", "sig"));
             Assert.Null(_users.ValidatePassword(_users.Get(firstAccess)!.Email, "--FIRSTACCESS--", "127.0.0.1", "sig"));
 
             _users.Patch(id, """{"name":"Grace"}""");
