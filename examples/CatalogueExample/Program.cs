@@ -28,7 +28,8 @@ var policy = new ProductHubLicensePolicyRepository(database).Save(new ProductHub
 
 var users = new UserRepository(database);
 var idUser = users.Add("owner@example.test", "correct horse", null);
-var idSubscription = new SubscriptionRepository(database).Add(new Subscription
+var subscriptions = new SubscriptionRepository(database);
+var idSubscription = subscriptions.Add(new Subscription
 {
     IdProduct = idProduct,
     ExternalId = "order-1001",
@@ -44,7 +45,7 @@ Console.WriteLine(JsonSerializer.Serialize(new
     product = products.FindBySlug("field-planner"),
     fields,
     policy,
-    subscription = new SubscriptionRepository(database).Get(idSubscription),
+    subscription = subscriptions.Get(idSubscription),
     access = new UserAccessRepository(database).ListByUser(idUser),
     signedIn,
     user = users.Get(idUser),
