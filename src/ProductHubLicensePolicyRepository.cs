@@ -36,7 +36,7 @@ ORDER BY id_product;",
         {
             // ExecuteDataRow returns the typed row, or null when no active policy exists for the
             // product.
-            return (ProductHubLicensePolicy?)Database.ExecuteDataRow<ProductHubLicensePolicy>(
+            return Database.ExecuteDataRow<ProductHubLicensePolicy>(
                 $@"SELECT {SelectColumns}
 FROM product_hub_license_policy
 WHERE id_product = @IdProduct

@@ -37,7 +37,7 @@ namespace DBMS
             ]);
 
             // The stored integer is cast straight to AccessLevel, with no range check.
-            return !result.HasValue ? throw new InvalidOperationException("Access level not found.") : (AccessLevel)(int)result.Value;
+            return !result.HasValue ? throw new InvalidOperationException("Access level not found.") : (AccessLevel)result.Value;
         }
 
         /// <summary>
