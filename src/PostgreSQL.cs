@@ -446,7 +446,6 @@ ON CONFLICT (key) DO UPDATE SET value = EXCLUDED.value;", new List<NpgsqlParamet
                         }
                         else if (columnValue != null)
                         {
-                            fieldType = Nullable.GetUnderlyingType(prop.PropertyType) ?? prop.PropertyType;
                             // Converts across integer widths, for example a bigint column to an
                             // int property. An out-of-range value throws OverflowException.
                             prop.SetValue(result, Convert.ChangeType(columnValue, fieldType));

@@ -122,12 +122,10 @@ namespace DBMS
                 WHERE id = @Id AND deleted_at IS NULL;
                 """;
 
-            var user = Database.ExecuteDataRow<User>(sql,
+            return Database.ExecuteDataRow<User>(sql,
             [
                 new NpgsqlParameter("@Id", id),
             ]);
-
-            return user;
         }
 
         public List<User> List()
@@ -162,12 +160,10 @@ namespace DBMS
                 WHERE email = @Email AND deleted_at IS NULL;
                 """;
 
-            var user = Database.ExecuteDataRow<User>(sql,
+            return Database.ExecuteDataRow<User>(sql,
             [
                 new NpgsqlParameter("@Email", email),
             ]);
-
-            return user;
         }
 
         /// <summary>
