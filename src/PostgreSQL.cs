@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text.Json;
 using Catalogue.Data;
 using Npgsql;
-using NpgsqlTypes;
 
 namespace DBMS
 {

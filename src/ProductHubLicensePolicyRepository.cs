@@ -1,6 +1,5 @@
 using Models;
 using Npgsql;
-using NpgsqlTypes;
 
 namespace DBMS
 {

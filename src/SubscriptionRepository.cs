@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Models;
 using Npgsql;
-using Utils;
 
 namespace DBMS
 {
