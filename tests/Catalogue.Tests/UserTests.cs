@@ -61,7 +61,7 @@ namespace Catalogue.Tests
                 Assert.Null(_users.ValidatePassword(email, "wrong", "127.0.0.1", "device-1"));
             }
 
-            Assert.Equal(UserRepository.AccountPolicyLockoutAttempts, _users.Get(id)!.LoginAttempts);
+            Assert.Equal(10, _users.Get(id)!.LoginAttempts);
             Assert.NotNull(_users.Get(id)!.LastLoginFailed);
             Assert.Null(_users.ValidatePassword(email, "right", "127.0.0.1", "device-1"));
 
